@@ -723,6 +723,17 @@ namespace PWSHHelpCtrl
             return (String)m_VariablesCollection[name];
         }
 
+        // the last variable listing, one name=value line each
+        public string GetVariables()
+        {
+            StringBuilder sb = new StringBuilder();
+            foreach (DictionaryEntry Entry in m_VariablesCollection)
+            {
+                sb.AppendFormat("{0}={1}\n", Entry.Key, Entry.Value);
+            }
+            return sb.ToString();
+        }
+
         // listing variables: 
         bool m_bVariableListing;
         private string VarKey;

@@ -64,8 +64,8 @@ namespace PWSHHelpCtrl
             try
             {
 
-                _Init();
                 m_HostWindow = HostWindow;
+                _Init();
                 //create the host 
                 m_ScriptHost = new PWSHHost(m_HostWindow);
                 //create the Run Space
@@ -1127,6 +1127,12 @@ namespace PWSHHelpCtrl
         {
             get
             {
+                m_DebuggerState = (int)PWSHHostUserInterface.EEngineState.EngineStopped;
+                if (m_bDebugging == true)
+                {
+                    PWSHHostUserInterface MyUI = (PWSHHostUserInterface)m_ScriptHost.UI;
+                    m_DebuggerState = (int)MyUI.m_EngineState;
+                }
                 return m_DebuggerState;
             }
         }
@@ -1201,6 +1207,8 @@ namespace PWSHHelpCtrl
             {
                 return "";
             }
+            PWSHHostUserInterface MyUI = (PWSHHostUserInterface)m_ScriptHost.UI;
+            list = MyUI.GetVariables();
             return list;
         }
         public uint DebugView

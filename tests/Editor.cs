@@ -1,0 +1,83 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PWSHHelpCtrl.Tests
+{
+    // the editor's part in a test: the control on a window whose messages the window stand-in
+    // writes to a file
+    public class Editor : IDisposable
+    {
+        public const uint Window = 7;
+        public IPWSHHelp Help = new CPWSHHelp();
+        private string m_Log = Path.GetTempFileName();
+
+        public Editor(Action<IPWSHHelp> beforeInit = null)
+        {
+            Environment.SetEnvironmentVariable("PWSHHELP_WINDOW_LOG", m_Log);
+            if (beforeInit != null)
+            {
+                beforeInit(Help);
+            }
+            Help.Init(Window);
+        }
+
+        // each message to the window: number, wParam and text
+        public List<string[]> Messages()
+        {
+            return File.ReadAllLines(m_Log).Select(l => l.Split(new[] { ' ' }, 4))
+                .Where(m => m[0] == Window.ToString()).Select(m => m.Skip(1).ToArray()).ToList();
+        }
+
+        // the lines written to the window
+        public string Output()
+        {
+            return string.Join("\n", Messages().Where(m => m[0] == "2032").Select(m => m[2]));
+        }
+
+        public string Run(string script, string arguments = "")
+        {
+            Help.RunScript(script, arguments);
+            return Output();
+        }
+
+        public void Dispose()
+        {
+            Help.Close();
+            File.Delete(m_Log);
+        }
+
+        // answers the first dialog of type T that shows, as a user does: fills it in and presses OK
+        public static void Answer<T>(Action<T> fill) where T : Form
+        {
+            Thread User = new Thread(() =>
+            {
+                T Dialog = null;
+                while (Dialog == null)
+                {
+                    Thread.Sleep(100);
+                    try
+                    {
+                        Dialog = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+                    }
+                    catch (InvalidOperationException)
+                    {
+                    }
+                }
+                Dialog.Invoke((MethodInvoker)delegate
+                {
+                    fill(Dialog);
+                    ((Button)Dialog.AcceptButton).PerformClick();
+                });
+            });
+            User.IsBackground = true;
+            User.Start();
+        }
+    }
+}
