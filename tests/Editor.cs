@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -45,6 +46,35 @@ namespace PWSHHelpCtrl.Tests
         {
             Help.RunScript(script, arguments);
             return Output();
+        }
+
+        // a module on PSModulePath, with a function and an about_ topic
+        public static string TestModule()
+        {
+            string Modules = Path.Combine(Path.GetTempPath(), "pwshhelp-modules");
+            Directory.CreateDirectory(Path.Combine(Modules, "TestMod", "en-US"));
+            File.WriteAllText(Path.Combine(Modules, "TestMod", "TestMod.psm1"), "function Get-TestThing { param($Name) \"thing $Name\" }");
+            File.WriteAllText(Path.Combine(Modules, "TestMod", "en-US", "about_TestMod.help.txt"), "TOPIC\n    about_TestMod\n\nSHORT DESCRIPTION\n    Things for tests.\n");
+            Environment.SetEnvironmentVariable("PSModulePath", Modules);
+            return "TestMod";
+        }
+
+        // the engine processes this process started
+        public static int[] Engines()
+        {
+            string Me = Process.GetCurrentProcess().Id.ToString();
+            return Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(d => d.All(char.IsDigit)).Where(Pid =>
+            {
+                try
+                {
+                    return File.ReadAllText("/proc/" + Pid + "/cmdline").Contains("PWSHEngine.dll") &&
+                        File.ReadAllLines("/proc/" + Pid + "/status").Contains("PPid:\t" + Me);
+                }
+                catch (IOException)
+                {
+                    return false;
+                }
+            }).Select(int.Parse).ToArray();
         }
 
         public void Dispose()

@@ -51,7 +51,12 @@ namespace System.Management.Automation.Runspaces
         public void Open()
         {
             string Home = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\PowerShell\\1\\PowerShellEngine", "ApplicationBase", "");
-            ProcessStartInfo Info = new ProcessStartInfo("dotnet", "\"" + Path.Combine(Home, "PWSHEngine.dll") + "\"" + (m_Host == null ? "" : " host"));
+            string Engine = Path.Combine(Home ?? "", "PWSHEngine.dll");
+            if (!File.Exists(Engine))
+            {
+                throw new FileNotFoundException("PowerShell is not installed", Engine);
+            }
+            ProcessStartInfo Info = new ProcessStartInfo("dotnet", "\"" + Engine + "\"" + (m_Host == null ? "" : " host"));
             Info.UseShellExecute = false;
             Info.RedirectStandardInput = true;
             Info.RedirectStandardOutput = true;

@@ -595,7 +595,7 @@ namespace PWSHHelpCtrl
             }
             Builder.Append("get-Command ");
             Builder.Append(QuoteArgument(command));
-            Builder.Append(" | Format-List | out-string -width 120");
+            Builder.Append(" -ErrorAction Stop | Format-List | out-string -width 120");
             try
             {
                 Pipeline MyPipeline = myRunSpace.CreatePipeline(Builder.ToString());
@@ -610,7 +610,7 @@ namespace PWSHHelpCtrl
             Builder.Remove(0, Builder.Length);
             Builder.Append("get-help ");
             Builder.Append(QuoteArgument(command));
-            Builder.Append(" -full | out-string -width 120");
+            Builder.Append(" -full -ErrorAction Stop | out-string -width 120");
             try
             {
                 Pipeline  MyPipeline = myRunSpace.CreatePipeline(Builder.ToString());
