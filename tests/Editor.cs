@@ -83,28 +83,36 @@ namespace PWSHHelpCtrl.Tests
             File.Delete(m_Log);
         }
 
-        // answers the first dialog of type T that shows, as a user does: fills it in and presses OK
-        public static void Answer<T>(Action<T> fill) where T : Form
+        // answers the next dialogs of type T that show, one fill each, as a user does: fills each in
+        // and presses OK
+        public static void Answer<T>(params Action<T>[] fills) where T : Form
         {
             Thread User = new Thread(() =>
             {
-                T Dialog = null;
-                while (Dialog == null)
+                foreach (Action<T> Fill in fills)
                 {
-                    Thread.Sleep(100);
-                    try
+                    T Dialog = null;
+                    while (Dialog == null)
                     {
-                        Dialog = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+                        Thread.Sleep(100);
+                        try
+                        {
+                            Dialog = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+                        }
+                        catch (InvalidOperationException)
+                        {
+                        }
                     }
-                    catch (InvalidOperationException)
+                    Dialog.Invoke((MethodInvoker)delegate
                     {
+                        Fill(Dialog);
+                        ((Button)Dialog.AcceptButton).PerformClick();
+                    });
+                    while (Dialog.Visible)
+                    {
+                        Thread.Sleep(50);
                     }
                 }
-                Dialog.Invoke((MethodInvoker)delegate
-                {
-                    fill(Dialog);
-                    ((Button)Dialog.AcceptButton).PerformClick();
-                });
             });
             User.IsBackground = true;
             User.Start();

@@ -20,6 +20,14 @@ namespace PWSHHelpCtrl
         public void SetProgress(int percent)
         {
             m_Bar.Value = percent;
+            Application.DoEvents();
+        }
+
+        // the thread that runs the script pumps no messages: paint what has changed here
+        protected override void OnVisibleChanged(EventArgs e)
+        {
+            base.OnVisibleChanged(e);
+            Application.DoEvents();
         }
     }
 }
