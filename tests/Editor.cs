@@ -59,7 +59,7 @@ namespace PWSHHelpCtrl.Tests
             return "TestMod";
         }
 
-        // the engine processes this process started
+        // the processes this process started: the engines
         public static int[] Engines()
         {
             string Me = Process.GetCurrentProcess().Id.ToString();
@@ -67,8 +67,7 @@ namespace PWSHHelpCtrl.Tests
             {
                 try
                 {
-                    return File.ReadAllText("/proc/" + Pid + "/cmdline").Contains("PWSHEngine.dll") &&
-                        File.ReadAllLines("/proc/" + Pid + "/status").Contains("PPid:\t" + Me);
+                    return File.ReadAllLines("/proc/" + Pid + "/status").Contains("PPid:\t" + Me);
                 }
                 catch (IOException)
                 {
