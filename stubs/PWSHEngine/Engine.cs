@@ -73,7 +73,7 @@ namespace PWSHHelpCtrl.Stubs
             Environment.Exit(0);
         }
 
-        internal static EngineIntrinsics Intrinsics()
+        private static EngineIntrinsics Intrinsics()
         {
             return (EngineIntrinsics)s_Runspace.SessionStateProxy.GetVariable("ExecutionContext");
         }
