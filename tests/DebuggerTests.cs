@@ -44,11 +44,11 @@ namespace PWSHHelpCtrl.Tests
             {
             }
 
-            public void Start(string script)
+            public void Start(string script, string arguments = "")
             {
                 Help.DebugView = 77;
                 Help.InitDebugger();
-                m_Debugging = new Thread(() => Help.DebugScript(script, "", OutputCode));
+                m_Debugging = new Thread(() => Help.DebugScript(script, arguments, OutputCode));
                 m_Debugging.Start();
             }
 
@@ -167,6 +167,20 @@ namespace PWSHHelpCtrl.Tests
                 Debug.Help.DebugRun();
                 Debug.End();
                 Assert.Contains("Line 3: boom", Debug.Output());
+            }
+        }
+
+        [Fact]
+        public void TheArgumentsAndErrorsAreThoseOfTheDebuggedScript()
+        {
+            using (Session Debug = new Session())
+            {
+                Debug.Start("psdbg-Line 1; \"args: $args\"\npsdbg-Line 2; Write-Error 'oops'\n", "first");
+                Assert.Equal(1, Debug.Break());
+                Debug.Help.DebugRun();
+                Debug.End();
+                Assert.Contains("args: -first", Debug.Output());
+                Assert.Contains("oops", Debug.Output());
             }
         }
 

@@ -18,6 +18,8 @@ namespace PWSHHelpCtrl.Tests
                 string Output = Editor.Run("param($Name, $Count = 3)\n\"name=$Name count=$Count\"");
                 Assert.Contains("name=Ann count=3", Output);
                 Assert.Equal("Please enter a value for $Name: Please enter a value for $Count (Default: 3): ", Asked);
+                Editor.Answer<CPrompt>(d => d.m_Text.Text = "Bo");
+                Assert.Contains("n=Bo", Editor.Run("param($n)\n\"n=$n\""));
             }
         }
 

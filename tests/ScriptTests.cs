@@ -40,11 +40,15 @@ namespace PWSHHelpCtrl.Tests
         }
 
         [Fact]
-        public void TheArgumentsAreAParameterOfTheFirstCommand()
+        public void TheArgumentsAndErrorsAreThoseOfTheScript()
         {
             using (Editor Editor = new Editor())
             {
                 Assert.Contains("args: -first", Editor.Run("\"args: $args\"", "first"));
+                Editor.Answer<CPrompt>(d => d.m_Text.Text = "Ann");
+                string Output = Editor.Run("param($Name)\n\"args: $args\"\nWrite-Error 'oops'", "second");
+                Assert.Contains("args: -second", Output);
+                Assert.Contains("oops", Output);
             }
         }
 

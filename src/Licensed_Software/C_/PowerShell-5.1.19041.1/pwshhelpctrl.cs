@@ -745,12 +745,13 @@ namespace PWSHHelpCtrl
                 {
                     ScriptPipe.Commands.AddScript(QueryScript, m_UsePrivateNameSpaceRunScript);
                 }
+                int ScriptCommand = ScriptPipe.Commands.Count;
                 ScriptPipe.Commands.AddScript(script, m_UsePrivateNameSpaceRunScript);
                 ScriptPipe.Commands.Add("out-default");
-                ScriptPipe.Commands[0].MergeMyResults(PipelineResultTypes.Error, PipelineResultTypes.Output);
+                ScriptPipe.Commands[ScriptCommand].MergeMyResults(PipelineResultTypes.Error, PipelineResultTypes.Output);
                 if (arguments.Length > 0)
                 {
-                    ScriptPipe.Commands[0].Parameters.Add(arguments);
+                    ScriptPipe.Commands[ScriptCommand].Parameters.Add(arguments);
                 }
                 ScriptPipe.Invoke();
             }
@@ -907,7 +908,7 @@ namespace PWSHHelpCtrl
                 PromptParam = script.Substring(QueryBegin, NextEnd - QueryBegin);
                 // Split on '#' to handle case where comment is 
                 // encased in a comma
-                int Index = PromptParam.IndexOf('#', 3);
+                int Index = PromptParam.IndexOf('#', Math.Min(3, PromptParam.Length));
                 if (Index != -1)
                 {
                     PromptParam = PromptParam.Substring(0, Index);
@@ -1067,6 +1068,7 @@ namespace PWSHHelpCtrl
                 {
                     ScriptPipe.Commands.AddScript(QueryScript, m_UsePrivateNameSpaceDebugger);
                 }
+                int ScriptCommand = ScriptPipe.Commands.Count;
                 ScriptPipe.Commands.AddScript(script,m_UsePrivateNameSpaceDebugger);
                 ScriptPipe.Commands.Add("out-default");
                 ScriptPipe.Commands.AddScript("$Script:DebugPreference = $Script:PSEDEBUGPREF", m_UsePrivateNameSpaceDebugger);
@@ -1081,10 +1083,10 @@ namespace PWSHHelpCtrl
                     MyUI.m_EngineState = PWSHHostUserInterface.EEngineState.EngineBreakOnFirst;
 
                 MyUI.m_ScriptRunSpace = m_DebugRunSpace; 
-                ScriptPipe.Commands[0].MergeMyResults(PipelineResultTypes.Error, PipelineResultTypes.Output);
+                ScriptPipe.Commands[ScriptCommand].MergeMyResults(PipelineResultTypes.Error, PipelineResultTypes.Output);
                 if (arguments.Length > 0)
                 {
-                    ScriptPipe.Commands[0].Parameters.Add(arguments);
+                    ScriptPipe.Commands[ScriptCommand].Parameters.Add(arguments);
                 }
                 ScriptPipe.Invoke();
                 
