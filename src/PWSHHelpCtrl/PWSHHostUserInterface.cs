@@ -359,15 +359,15 @@ namespace PWSHHelpCtrl
             {
                 // check for breakpoints,
                 value = value.Substring(5);
-                long LineFira = int.Parse(value);
+                long DebugLine = int.Parse(value);
 
                 // if breakonfirst step
                 if (m_EngineState == EEngineState.EngineStepIn
                     || (m_EngineState == EEngineState.EngineBreakOnFirst && m_bFirstInstruction == false)
-                    || IsBreakPoint(LineFira))
+                    || IsBreakPoint(DebugLine))
                 {
                     SendMessage(m_HostWindow, WMU_SETBREAKSTATE, (IntPtr)1, "");
-                    SendMessage(m_HostWindow, WMU_JUMPTODEBUGLINE, (IntPtr)LineFira, "");
+                    SendMessage(m_HostWindow, WMU_JUMPTODEBUGLINE, (IntPtr)DebugLine, "");
                     m_EngineState = EEngineState.EngineBreak;
                     while (m_EngineState == EEngineState.EngineBreak)
                     {
@@ -384,7 +384,7 @@ namespace PWSHHelpCtrl
                     if (StackLevelTarget >= CallStack.Count)
                     {
                         SendMessage(m_HostWindow, WMU_SETBREAKSTATE, (IntPtr)1, "");
-                        SendMessage(m_HostWindow, WMU_JUMPTODEBUGLINE, (IntPtr)LineFira, "");
+                        SendMessage(m_HostWindow, WMU_JUMPTODEBUGLINE, (IntPtr)DebugLine, "");
                         m_EngineState = EEngineState.EngineBreak;
                         while (m_EngineState == EEngineState.EngineBreak)
                         {
@@ -395,10 +395,10 @@ namespace PWSHHelpCtrl
                     m_bFirstInstruction = true;
                     bEatNextWriteLine = true;
                 }
-                else if (m_EngineState == EEngineState.EngineRunTo && LineFira == m_LineTarget)
+                else if (m_EngineState == EEngineState.EngineRunTo && DebugLine == m_LineTarget)
                 {
                     SendMessage(m_HostWindow, WMU_SETBREAKSTATE, (IntPtr)1, "");
-                    SendMessage(m_HostWindow, WMU_JUMPTODEBUGLINE, (IntPtr)LineFira, "");
+                    SendMessage(m_HostWindow, WMU_JUMPTODEBUGLINE, (IntPtr)DebugLine, "");
                     m_EngineState = EEngineState.EngineBreak;
                     while (m_EngineState == EEngineState.EngineBreak)
                     {

@@ -624,10 +624,10 @@ namespace PWSHHelpCtrl
         }
         public string GetSnapins()
         {
-            string m_Snapins = "";
+            string Snapins = "";
             if (m_bPowerShellInstalled == false)
             {
-                return m_Snapins;
+                return Snapins;
             }
             Collection<PSObject> PSOutput = null;
             StringBuilder Builder = new StringBuilder();
@@ -643,13 +643,13 @@ namespace PWSHHelpCtrl
                 {
                     ListBuilder.AppendLine(PSOutput[i].ToString().Trim());
                 }
-                m_Snapins = ListBuilder.ToString();
+                Snapins = ListBuilder.ToString();
             }
             catch (RuntimeException e)
             {
                 string message = e.Message;
             }
-            return m_Snapins;
+            return Snapins;
         }
         public void SignScriptFile(string script,string signature)
         {
@@ -845,17 +845,17 @@ namespace PWSHHelpCtrl
             int NextEnd = QueryBegin;
             string PromptParam;
             ArrayList ParamList = new ArrayList();
-            int InnerParenParenths = 0;
-            while ((script[QueryEnd] != ')' || InnerParenParenths != 0))
+            int InnerParentheses = 0;
+            while ((script[QueryEnd] != ')' || InnerParentheses != 0))
             {
                 // skip over inner function calls
                 if (script[QueryEnd] == '(')
                 {
-                    InnerParenParenths++;
+                    InnerParentheses++;
                 }
                 if (script[QueryEnd] == ')')
                 {
-                    InnerParenParenths--;
+                    InnerParentheses--;
                 }
                 // turn on multiple line continuation 
                 if (script[QueryEnd] == '\n')
@@ -865,7 +865,7 @@ namespace PWSHHelpCtrl
                     NextEnd += 3;
                 }
                 //Found End of statement
-                if (script[QueryEnd] == ',' && InnerParenParenths == 0)
+                if (script[QueryEnd] == ',' && InnerParentheses == 0)
                 {
 
                     PromptParam = script.Substring(QueryBegin, NextEnd - QueryBegin);
