@@ -396,8 +396,7 @@ namespace PWSHHelpCtrl
         {
             if (m_bPowerShellInstalled == false)
             {
-                string emptyreturn1  = "";
-                return emptyreturn1;
+                return "";
             }
             Collection<PSObject> PSOutput = null;
             StringBuilder ListBuilder = new StringBuilder();
@@ -450,9 +449,7 @@ namespace PWSHHelpCtrl
                     ListBuilder.AppendLine();
                 }
             }
-            string returnvalue = ListBuilder.ToString();
-
-            return returnvalue;
+            return ListBuilder.ToString();
         }
         public void GetAliases(out string list)
         {
@@ -645,9 +642,8 @@ namespace PWSHHelpCtrl
                 }
                 Snapins = ListBuilder.ToString();
             }
-            catch (RuntimeException e)
+            catch (RuntimeException)
             {
-                string message = e.Message;
             }
             return Snapins;
         }
@@ -707,7 +703,7 @@ namespace PWSHHelpCtrl
             catch (RuntimeException e)
             {
                 message = e.Message;
-                line = (int)e.ErrorRecord.InvocationInfo.ScriptLineNumber;
+                line = e.ErrorRecord.InvocationInfo.ScriptLineNumber;
             }
             catch (Exception e)
             {
@@ -1204,14 +1200,12 @@ namespace PWSHHelpCtrl
         }
         public string GetVariables()
         {
-            string list = "";
             if (m_bDebugging == false)
             {
                 return "";
             }
             PWSHHostUserInterface MyUI = (PWSHHostUserInterface)m_ScriptHost.UI;
-            list = MyUI.GetVariables();
-            return list;
+            return MyUI.GetVariables();
         }
         public uint DebugView
         {
